@@ -13,7 +13,8 @@ namespace ZwRecentFiles
 
         public RecentPanel()
         {
-            _tip = new ToolTip { OwnerDraw = true };
+            // A palette is seldom the active window, so its tips show regardless.
+            _tip = new ToolTip { OwnerDraw = true, ShowAlways = true };
             _tip.Draw += OnTipDraw;
 
             var bar = new FlowLayoutPanel
