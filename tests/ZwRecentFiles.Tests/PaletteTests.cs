@@ -84,7 +84,7 @@ namespace ZwRecentFiles.Tests
 
                 ((Button)Cad.Tool(3)).PerformClick();
                 Assert.Equal(new[] { saved, opened }, RecentStore.Entries.Select(e => e.FilePath));
-                Cad.Panel().Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<NumericUpDown>().Single().Value = 1;
+                ((NumericUpDown)Cad.Tool(6)).Value = 1;
                 Assert.Equal(new[] { saved }, RecentStore.Entries.Select(e => e.FilePath));
                 Assert.Contains("<MaxCount>1</MaxCount>", File.ReadAllText(RecentStore.SettingsFile));
             });
