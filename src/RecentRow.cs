@@ -10,6 +10,7 @@ namespace ZwRecentFiles
     internal class RecentRow : Panel
     {
         private const int TextLeft = 116;
+        private static readonly Font NameFont = new Font(DefaultFont, FontStyle.Bold);
 
         public RecentRow(RecentEntry entry, ToolTip tip)
         {
@@ -17,7 +18,6 @@ namespace ZwRecentFiles
             Height = 126;
             Width = 300;
             Dock = DockStyle.Top;
-            Padding = new Padding(0, 0, 0, 2);
 
             // ThumbStore's images are shared: the row shows them and never disposes them.
             var thumb = new PictureBox
@@ -31,7 +31,7 @@ namespace ZwRecentFiles
             var name = new NameLabel
             {
                 Text = Path.GetFileName(path),
-                Font = new Font(Font, FontStyle.Bold),
+                Font = NameFont,
                 Location = new Point(TextLeft, 6),
                 Size = new Size(textWidth, 34),
                 Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right
