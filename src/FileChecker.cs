@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using System.Drawing;
 
 namespace ZwRecentFiles
 {
@@ -56,9 +55,7 @@ namespace ZwRecentFiles
                     // The entry may have been removed from the list before the work item runs; in
                     // that case nothing is done.
                     if (entry == null) return;
-                    var list = new System.Collections.Generic.List<FileCheckResult>();
-                    list.Add(Check(entry));
-                    RecentStore.UpdateInfo(list);
+                    RecentStore.UpdateInfo(new List<FileCheckResult> { Check(entry) });
                 }
                 catch { }
             });

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Diagnostics;
 using ZwSoft.ZwCAD.Runtime;
@@ -138,8 +139,7 @@ namespace ZwRecentFiles
                                  PaletteSetStyles.ShowAutoHideButton;
                 _palette.MinimumSize = new System.Drawing.Size(280, 250);
 
-                var panel = new RecentPanel();
-                _palette.Add("Ostatnie pliki", panel);
+                _palette.Add("Ostatnie pliki", new RecentPanel());
                 created = true;
             }
             _palette.Visible = true;
@@ -228,10 +228,10 @@ namespace ZwRecentFiles
             // asked whether to remove it.
             if (!File.Exists(path))
             {
-                var r = new FileCheckResult { FilePath = path, Exists = false };
-                var list = new System.Collections.Generic.List<FileCheckResult>();
-                list.Add(r);
-                RecentStore.UpdateInfo(list);
+                RecentStore.UpdateInfo(new List<FileCheckResult>
+                {
+                    new FileCheckResult { FilePath = path, Exists = false }
+                });
                 var ans = System.Windows.Forms.MessageBox.Show(
                     "Plik nie istnieje:\n" + path + "\n\nUsunąć go z listy?",
                     "Ostatnie pliki",
@@ -279,7 +279,7 @@ namespace ZwRecentFiles
                     return;
                 }
                 // plik mogł zniknąć, ale katalog pewnie został - otwórz go zamiast komunikatu
-                string dir = System.IO.Path.GetDirectoryName(path);
+                string dir = Path.GetDirectoryName(path);
                 if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir))
                 {
                     Process.Start("explorer.exe", "\"" + dir + "\"");

@@ -19,7 +19,7 @@ namespace ZwRecentFiles
         {
             get
             {
-                return System.IO.Path.Combine(
+                return Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                     "ZwRecentFiles", "thumbs");
             }
@@ -44,7 +44,7 @@ namespace ZwRecentFiles
 
         private static string FileFor(string path)
         {
-            return System.IO.Path.Combine(Folder, NameFor(path));
+            return Path.Combine(Folder, NameFor(path));
         }
 
         private static readonly Dictionary<string, Image> Mem =
@@ -110,8 +110,8 @@ namespace ZwRecentFiles
         {
             try
             {
-                var keepName = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                var keepPath = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var keepName = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var keepPath = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var p in validPaths)
                 {
                     // Two sets are kept: full paths to prune the in-memory entries, and hashed
@@ -142,7 +142,7 @@ namespace ZwRecentFiles
         {
             // A path with no extension gives an empty key, and that placeholder is drawn with no
             // text.
-            string ext = System.IO.Path.GetExtension(path).TrimStart('.').ToUpperInvariant();
+            string ext = Path.GetExtension(path).TrimStart('.').ToUpperInvariant();
 
             lock (Sync)
             {

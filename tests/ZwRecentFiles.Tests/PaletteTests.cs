@@ -43,7 +43,7 @@ namespace ZwRecentFiles.Tests
                 cad.Type("OPEN " + b);
                 cad.Type("OSTATNIE");
                 var docs = CadApplication.DocumentManager;
-                ((Button)Cad.Rows()[1].Controls.OfType<IconButton>().First()).PerformClick();
+                Cad.Rows()[1].Controls.OfType<IconButton>().First().PerformClick();
                 Assert.Equal(a, docs.MdiActiveDocument.Name);
                 Assert.Equal(2, docs.Cast<object>().Count());
 
