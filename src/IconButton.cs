@@ -84,13 +84,6 @@ namespace ZwRecentFiles
     // color is fixed per button.
     internal class IconButton : Button
     {
-        /// <summary>
-        /// Same values as the matching IconPainter constants.
-        /// </summary>
-        public const string GlyphOpen = "\uE8E5";
-        public const string GlyphFolder = "\uE838";
-        public const string GlyphRemove = "\uE711";
-
         private readonly string _glyph;
         private readonly string _fallback;
         private readonly Color _light, _dark; // enabled color per theme

@@ -39,7 +39,7 @@ namespace ZwRecentFiles
             }
         }
 
-        private int W(Graphics g, string s)
+        private int TextWidth(Graphics g, string s)
         {
             return s.Length == 0
                 ? 0
@@ -55,7 +55,7 @@ namespace ZwRecentFiles
                 // mid rounds up so that lo = mid always moves forward; with (lo + hi) / 2 the loop
                 // would stop advancing once hi = lo + 1 (lo 3, hi 4 gives mid 4, not 3).
                 int mid = (lo + hi + 1) / 2;
-                if (W(g, s.Substring(0, mid)) <= width)
+                if (TextWidth(g, s.Substring(0, mid)) <= width)
                     lo = mid;
                 else
                     hi = mid - 1;
@@ -78,12 +78,12 @@ namespace ZwRecentFiles
             string rem = text;
             while (rem.Length > 0 && lines.Count < maxLines)
             {
-                if (W(g, rem) <= width) { lines.Add(rem); break; }      // all remaining text fits
+                if (TextWidth(g, rem) <= width) { lines.Add(rem); break; }      // all remaining text fits
                 if (lines.Count == maxLines - 1)                        // last line: fit + ellipsis
                 {
                     // Reserves the ellipsis width first. The Max(0, ...) keeps a very narrow
                     // column from passing a negative width.
-                    int n = MaxFit(g, rem, Math.Max(0, width - W(g, Ellipsis)));
+                    int n = MaxFit(g, rem, Math.Max(0, width - TextWidth(g, Ellipsis)));
                     lines.Add(rem.Substring(0, n).TrimEnd() + Ellipsis);
                     break;
                 }

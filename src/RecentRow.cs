@@ -64,11 +64,11 @@ namespace ZwRecentFiles
                 });
             }
 
-            AddButton(new IconButton(IconButton.GlyphOpen, "Otw", Color.FromArgb(0, 110, 200), Color.FromArgb(90, 170, 255)),
+            AddButton(new IconButton(IconPainter.GlyphOpen, "Otw", Color.FromArgb(0, 110, 200), Color.FromArgb(90, 170, 255)),
                 0, "Otwórz", tip, delegate { Plugin.OpenFile(path); });
-            AddButton(new IconButton(IconButton.GlyphFolder, "Kat", Color.FromArgb(180, 130, 20), Color.FromArgb(235, 190, 80)),
+            AddButton(new IconButton(IconPainter.GlyphFolder, "Kat", Color.FromArgb(180, 130, 20), Color.FromArgb(235, 190, 80)),
                 1, "Pokaż w folderze", tip, delegate { Plugin.OpenFolder(path); });
-            AddButton(new IconButton(IconButton.GlyphRemove, "X", Color.Firebrick, Color.FromArgb(240, 105, 95)),
+            AddButton(new IconButton(IconPainter.GlyphRemove, "X", Color.Firebrick, Color.FromArgb(240, 105, 95)),
                 2, "Usuń z listy", tip, delegate { RecentStore.Remove(path); });
         }
 
